@@ -88,6 +88,14 @@ public class TCI_ServerTests : IDisposable
         return client;
     }
 
+    // A <FREQUENCY> report of 702500 moves the tuned frequency: the client gets the new dds line.
+    private async Task RetuneTo7025000(ClientWebSocket client)
+    {
+        Report("<x><FREQUENCY>702500</FREQUENCY></x>");
+        Assert.Equal("dds:0,7040000", await Receive(client));
+        Assert.Equal("if:0,0,-15000", await Receive(client));
+    }
+
     [Fact]
     public async Task StartsAndServesAClient()
     {
@@ -103,9 +111,7 @@ public class TCI_ServerTests : IDisposable
         Report("<blank></blank>"); // the first report after start only wakes Main's "Jumpstart" wait
         Report("<RadioInfo><Freq>1407400</Freq></RadioInfo>");
         Assert.Equal("if:0,0,34000", await Receive(client)); // no dds line: the tuned value is unchanged
-        Report("<x><FREQUENCY>702500</FREQUENCY></x>");
-        Assert.Equal("dds:0,7040000", await Receive(client));
-        Assert.Equal("if:0,0,-15000", await Receive(client));
+        await RetuneTo7025000(client);
     }
 
     [Fact]
@@ -126,9 +132,7 @@ public class TCI_ServerTests : IDisposable
         var second = new ClientWebSocket();
         await second.ConnectAsync(Server, CancellationToken.None);
         Report("<blank></blank>");
-        Report("<x><FREQUENCY>702500</FREQUENCY></x>");
-        Assert.Equal("dds:0,7040000", await Receive(second));
-        Assert.Equal("if:0,0,-15000", await Receive(second));
+        await RetuneTo7025000(second);
     }
 
     [Fact]
@@ -136,9 +140,7 @@ public class TCI_ServerTests : IDisposable
     {
         ClientWebSocket client = await Connect();
         Report("<blank></blank>");
-        Report("<x><FREQUENCY>702500</FREQUENCY></x>");
-        Assert.Equal("dds:0,7040000", await Receive(client));
-        Assert.Equal("if:0,0,-15000", await Receive(client));
+        await RetuneTo7025000(client);
         // Not XML; too short for IsFrequency; not digits only.
         foreach (string report in new[] { "not xml", "<r><Freq>12</Freq></r>", "<r><Freq>-70250</Freq></r>" })
         {
