@@ -1,10 +1,14 @@
 // Stand-in for the Fleck WebSocket library, which the NuGet registry here does not serve.
-// It holds only what TCI_Server.cs calls; the framework's HttpListener and WebSocket do the protocol.
+// It holds only what TCI_Server.cs calls; the framework's WebSocket does the protocol once this file
+// has answered the HTTP handshake.
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -31,12 +35,14 @@ namespace Fleck
 
     public class WebSocketServer
     {
-        private readonly HttpListener listener = new HttpListener();
+        // Appended to the client's key to make the handshake's answer (RFC 6455).
+        private const string KeyGuid = "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
+        private readonly TcpListener listener;
 
         // location is "ws://host:port"; the server listens on that port on all addresses.
         public WebSocketServer(string location)
         {
-            listener.Prefixes.Add("http://*:" + new Uri(location).Port + "/");
+            listener = new TcpListener(IPAddress.Any, new Uri(location).Port);
         }
 
         public void Start(Action<IWebSocketConnection> config)
@@ -46,15 +52,30 @@ namespace Fleck
             {
                 while (true)
                 {
-                    HttpListenerContext context = await listener.GetContextAsync();
-                    _ = Serve(context, config);
+                    TcpClient client = await listener.AcceptTcpClientAsync();
+                    _ = Task.Run(() => Serve(client, config));
                 }
             });
         }
 
-        private static async Task Serve(HttpListenerContext context, Action<IWebSocketConnection> config)
+        private static async Task Serve(TcpClient client, Action<IWebSocketConnection> config)
         {
-            WebSocket socket = (await context.AcceptWebSocketAsync(null)).WebSocket;
+            using NetworkStream stream = client.GetStream();
+            // The handshake: read the request's headers, answer with the accept value.
+            var request = new StringBuilder();
+            while (!request.ToString().EndsWith("\r\n\r\n"))
+            {
+                int next = stream.ReadByte();
+                if (next < 0)
+                {
+                    return;
+                }
+                request.Append((char)next);
+            }
+            string key = Regex.Match(request.ToString(), @"Sec-WebSocket-Key:\s*(\S+)", RegexOptions.IgnoreCase).Groups[1].Value;
+            string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + KeyGuid)));
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: " + accept + "\r\n\r\n"));
+            WebSocket socket = WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
             var connection = new Connection(socket);
             config(connection);
             connection.OnOpen();
