@@ -88,7 +88,11 @@ namespace Fleck
                     WebSocketReceiveResult result = await socket.ReceiveAsync(buffer, CancellationToken.None);
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
-                        connection.Close();
+                        // Answers the close frame, one at a time with the sends.
+                        lock (connection)
+                        {
+                            socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).GetAwaiter().GetResult();
+                        }
                         break;
                     }
                     text.Write(buffer, 0, result.Count);
@@ -109,16 +113,8 @@ namespace Fleck
             connection.OnClose();
         }
 
-        private class Connection : IWebSocketConnection
+        private class Connection(WebSocket socket) : IWebSocketConnection
         {
-            private readonly WebSocket socket;
-            private readonly object sending = new object();
-
-            public Connection(WebSocket socket)
-            {
-                this.socket = socket;
-            }
-
             public Action OnOpen { get; set; }
             public Action OnClose { get; set; }
             public Action<string> OnMessage { get; set; }
@@ -126,7 +122,7 @@ namespace Fleck
             // Sends from several threads go one at a time; a send to a closed connection is dropped.
             public void Send(string message)
             {
-                lock (sending)
+                lock (this)
                 {
                     try
                     {
@@ -135,15 +131,6 @@ namespace Fleck
                     catch (WebSocketException)
                     {
                     }
-                }
-            }
-
-            // Answers the client's close frame, one at a time with the sends.
-            public void Close()
-            {
-                lock (sending)
-                {
-                    socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None).GetAwaiter().GetResult();
                 }
             }
         }

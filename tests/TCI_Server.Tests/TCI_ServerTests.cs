@@ -1,14 +1,9 @@
-using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.IO;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
-using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 // Each test runs the built program as its own process. Its ports are fixed, so the tests stay in
@@ -18,7 +13,6 @@ public class TCI_ServerTests : IDisposable
     private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
     private static readonly Uri Server = new Uri("ws://127.0.0.1:40001");
     private readonly BlockingCollection<string> console = new BlockingCollection<string>();
-    private readonly UdpClient udp = new UdpClient();
     private readonly Process program;
 
     public TCI_ServerTests()
@@ -35,27 +29,23 @@ public class TCI_ServerTests : IDisposable
     {
         program.Kill(true);
         program.WaitForExit();
-        udp.Dispose();
     }
 
     // Reads the console until a line holds the text.
     private void Expect(string text)
     {
-        string line;
-        while (console.TryTake(out line, Timeout))
+        string line = "";
+        while (!line.Contains(text))
         {
-            if (line.Contains(text))
-            {
-                return;
-            }
+            Assert.True(console.TryTake(out line, Timeout), "The console printed no line with: " + text);
         }
-        Assert.Fail("The console printed no line with: " + text);
     }
 
     // Sends a frequency report once the listener has bound its port.
     private void Report(string text)
     {
         SpinWait.SpinUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners().Any(e => e.Port == 12040), Timeout);
+        using var udp = new UdpClient();
         byte[] bytes = Encoding.ASCII.GetBytes(text);
         udp.Send(bytes, bytes.Length, "127.0.0.1", 12040);
     }
@@ -76,7 +66,7 @@ public class TCI_ServerTests : IDisposable
         {
             try
             {
-                await client.ConnectAsync(Server, CancellationToken.None);
+                await client.ConnectAsync(Server, default);
             }
             catch (WebSocketException) when (DateTime.Now < end)
             {
@@ -118,7 +108,7 @@ public class TCI_ServerTests : IDisposable
     public async Task AnswersClientTextWithTheRawFrequency()
     {
         ClientWebSocket client = await Connect();
-        await client.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, CancellationToken.None);
+        await client.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, default);
         Expect("hello");
         Assert.Equal("14000000", await Receive(client));
     }
@@ -127,10 +117,10 @@ public class TCI_ServerTests : IDisposable
     public async Task ServesANewClientAfterADisconnect()
     {
         ClientWebSocket first = await Connect();
-        await first.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        await first.CloseAsync(WebSocketCloseStatus.NormalClosure, null, default);
         Expect("Disconnected.");
         var second = new ClientWebSocket();
-        await second.ConnectAsync(Server, CancellationToken.None);
+        await second.ConnectAsync(Server, default);
         Report("<blank></blank>");
         await RetuneTo7025000(second);
     }
