@@ -1,6 +1,4 @@
 // Stand-in for the Fleck WebSocket library, which the NuGet registry here does not serve.
-// It holds only what TCI_Server.cs calls; the framework's WebSocket does the protocol once this file
-// has answered the HTTP handshake.
 using System;
 using System.IO;
 using System.Net;
@@ -21,7 +19,6 @@ namespace Fleck
 
     public static class FleckLog
     {
-        // Kept for the caller; this stand-in writes no log.
         public static LogLevel Level { get; set; }
     }
 
@@ -61,7 +58,6 @@ namespace Fleck
         private static async Task Serve(TcpClient client, Action<IWebSocketConnection> config)
         {
             using NetworkStream stream = client.GetStream();
-            // The handshake: read the request's headers, answer with the accept value.
             var request = new StringBuilder();
             while (!request.ToString().EndsWith("\r\n\r\n"))
             {
