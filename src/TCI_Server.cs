@@ -6,6 +6,7 @@ using System.Threading;
 using System.Net;
 using System.Net.Sockets;
 using System.Globalization;
+using System.Runtime.CompilerServices;
 
 using System.Xml;
 
@@ -16,7 +17,7 @@ public class TCI_Server
     private const int  listenPort = 12040;
     private static string message = "TCI server connected";
     static string freq = "14000000";
-    static string old_freq_dds;
+    static ConditionalWeakTable<IWebSocketConnection, string> old_freq_dds = new ConditionalWeakTable<IWebSocketConnection, string>();
 
     //https://docs.microsoft.com/en-us/dotnet/api/system.threading.autoresetevent.set?redirectedfrom=MSDN&view=net-5.0
     static AutoResetEvent WaitOne = new AutoResetEvent(false);
@@ -156,14 +157,15 @@ public class TCI_Server
                 current_msg_dds = "dds:0," + freq.Substring(0, freq.Length - 5) + "40000";
                 radio_freq =  freq.Substring(0, freq.Length - 5) + "40000";
                 
-               // The dds line is sent only when the tuned value differs from the last one sent.
+               // The dds line is sent only when the tuned value differs from the last one sent to this client.
                // The if offset is sent every time.
-               if (current_msg_dds != old_freq_dds) {
+               old_freq_dds.TryGetValue(socket, out string old_dds);
+               if (current_msg_dds != old_dds) {
                     socket.Send(current_msg_dds);
                }
                 socket.Send("if:0,0," + (Convert.ToInt32(freq) - Convert.ToInt32(radio_freq)).ToString()); 
                 
-                old_freq_dds = current_msg_dds;
+                old_freq_dds.AddOrUpdate(socket, current_msg_dds);
                 // This hands control back to the listener and then blocks until the next datagram
                 // arrives. Each connected socket therefore consumes one received message.
                 WaitOne.Set();

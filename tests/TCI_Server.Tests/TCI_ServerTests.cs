@@ -101,7 +101,10 @@ public class TCI_ServerTests : IDisposable
         Report("<blank></blank>"); // the first report after start only wakes Main's "Jumpstart" wait
         Report("<RadioInfo><Freq>1407400</Freq></RadioInfo>");
         Assert.Equal("if:0,0,34000", await Receive(client)); // no dds line: the tuned value is unchanged
+        var second = new ClientWebSocket();
+        await second.ConnectAsync(Server, default);
         await RetuneTo7025000(client);
+        await RetuneTo7025000(second); // a second client gets it too
     }
 
     [Fact]
