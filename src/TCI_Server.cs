@@ -71,25 +71,26 @@ public class TCI_Server
 
         FleckLog.Level = LogLevel.Warn;
         var allSockets = new List<IWebSocketConnection>();
+        List<IWebSocketConnection> Sockets() { lock (allSockets) return allSockets.ToList(); }
         var server = new WebSocketServer("ws://0.0.0.0:40001");
         server.Start(socket =>
         {
            socket.OnOpen = () =>
             {
                 Console.WriteLine("Client connected to TCI server");
-                allSockets.Add(socket);
+                lock (allSockets) allSockets.Add(socket);
             };
             socket.OnClose = () =>
             {
                 Console.WriteLine("Disconnected.");
-                allSockets.Remove(socket);
+                lock (allSockets) allSockets.Remove(socket);
             };
             socket.OnMessage = message =>
             {
                 Console.WriteLine(message);
                 // Any incoming client text is answered by sending the raw current freq to every
                 // client.
-                allSockets.ToList().ForEach(s => s.Send(freq));
+                Sockets().ForEach(s => s.Send(freq));
             };
         });
 
@@ -121,7 +122,7 @@ public class TCI_Server
             }
             string radio_freq;
 
-            foreach (var socket in allSockets.ToList())
+            foreach (var socket in Sockets())
             {
                 if (root != null)
                 {
