@@ -30,9 +30,8 @@ public class TCI_Server
     /// </summary>
     private static bool IsFrequency(string value)
     {
-        int parsed;
         return value.Length >= 5
-            && int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out parsed);
+            && int.TryParse(value, NumberStyles.None, CultureInfo.InvariantCulture, out _);
     }
     static void StartListener()
     {
