@@ -105,14 +105,13 @@ public class TCI_Server
             {
                 message = "<blank></blank>";
             }
-            string message2 = message;
             XmlDocument xmldoc = new XmlDocument();
             // With no resolver, external entities and DTDs referenced by the XML are not fetched.
             xmldoc.XmlResolver = null;
             XmlElement root = null;
             try
             {
-                xmldoc.LoadXml(message2);
+                xmldoc.LoadXml(message);
                 root = xmldoc.DocumentElement;
             }
             catch (XmlException e)
